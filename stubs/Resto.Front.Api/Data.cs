@@ -89,7 +89,6 @@ namespace Resto.Front.Api.Data.Orders
     public class WriteoffOptions
     {
         public RemovalType RemovalType { get; private set; }
-        public bool Writeoff { get; private set; }
 
         public static WriteoffOptions WithoutWriteoff(RemovalType removalType)
         {

@@ -52,7 +52,7 @@ namespace Plugin.App.Workers
             "[MasterDelivery] Status - {MdStatus}";
 
         private readonly string _warningSendOrderToMd =
-            $"Заказ №{{Number}} не был обработан так как не удалось получить данные от службы MasterDelivery";
+            "Заказ №{Number} не был обработан так как не удалось получить данные от службы MasterDelivery";
 
         public MasterDeliveryOrderWorker(Serilog.ILogger logger, IMasterDeliveryClient client, IAppCache cache,
             IMDOrderStackService orderStackService, IOperationService operationService,

@@ -38,7 +38,7 @@ namespace Plugin.App.Workers
         private readonly IMDOrderStackService _orderStackService;
         private readonly IOperationService _operationService;
         private readonly Resto.Front.Api.Data.Security.ICredentials _credentials;
-        private List<string> _deliverySource;
+        private List<string> _deliverySources;
         private List<string> _paymentTypes;
         private readonly Dictionary<StatusOrder, OrderHandler> _orderHandlers;
 
@@ -89,13 +89,13 @@ namespace Plugin.App.Workers
             };
             var config = configurationService.Get();
             _paymentTypes = config.PaymentTypes ?? new List<string>();
-            _deliverySource = config.DeliverySources ?? new List<string>();
+            _deliverySources = config.DeliverySources ?? new List<string>();
             configurationService.Changed
                 .Where(q => q != null)
                 .Subscribe(conf =>
                 {
                     _paymentTypes = conf.PaymentTypes ?? new List<string>();
-                    _deliverySource = conf.DeliverySources ?? new List<string>();
+                    _deliverySources = conf.DeliverySources ?? new List<string>();
                 });
 
             Observable.Interval(TimeSpan.FromSeconds(30))
@@ -126,8 +126,8 @@ namespace Plugin.App.Workers
                         continue;
                     }
 
-                    if (_deliverySource.Any() &&
-                        !_deliverySource.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase))
+                    if (_deliverySources.Any() &&
+                        !_deliverySources.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase))
                         continue;
                     var requestOrder = order.ToMDOrder();
                     requestOrder.PlaceId = _client.GetPlaceId(_operationService.GetDepartmentId()) ??

@@ -37,13 +37,13 @@ namespace Plugin.App.Extensions
                              .Where(q => q.Type == UserType.User)
                              .ToList())
                 {
-                    var userRoleName = operationService.GetUserRoles(user)
+                    var userRole = operationService.GetUserRoles(user)
                         .FirstOrDefault(q => Regex.IsMatch(
                             q.Name,
                             Regex.Escape(roleName),
                             RegexOptions.IgnoreCase));
 
-                    if (userRoleName != null)
+                    if (userRole != null)
                     {
                         return user;
                     }

@@ -69,11 +69,9 @@ namespace Plugin.App.Extensions
                     return causes.FirstOrDefault();
                 }
 
-                var cancelCause = causes.FirstOrDefault(q => q.Name.ToLower().Contains("Другое".ToLower()))
-                                  ?? causes.FirstOrDefault(q =>
-                                      q.Name.ToLower().Contains("Удаление данных в ресторане".ToLower()));
-
-                return cancelCause;
+                return causes.FirstOrDefault(q => q.Name.ToLower().Contains("Другое".ToLower()))
+                       ?? causes.FirstOrDefault(q =>
+                           q.Name.ToLower().Contains("Удаление данных в ресторане".ToLower()));
             }, TimeSpan.FromHours(2));
         }
     }
